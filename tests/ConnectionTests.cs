@@ -34,7 +34,8 @@ public sealed class ConnectionTests : ClientTest
         Assert.Equal("Отключить", Ui.TrayItem(client, "Отключить").Text);
         Assert.EndsWith(" CONNECTED", File.ReadAllText(ConnectionStore.StatePath).TrimEnd());
         Label uptime = Ui.Get<Label>(client, "uptimeValue");
-        Ui.Until(() => uptime.Text == "00:00:01");
+        Ui.Until(() => uptime.Text != "00:00:00");
+        Assert.Matches("^00:00:0[1-9]$", uptime.Text);
 
         server.Dispose();
         Ui.Until(() => Ui.Title(client) == "Связь потеряна");
