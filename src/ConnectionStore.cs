@@ -28,7 +28,6 @@ internal static class ConnectionStore {
         if (key.Length == 0) throw new InvalidDataException("empty key");
         string profile = await Task.Run(delegate { return CheckWithCore(key, binaryPath); });
         byte[] sealedProfile = ProtectedData.Protect(Encoding.UTF8.GetBytes(profile), null, DataProtectionScope.CurrentUser);
-        EnsurePrivateDirectory();
         // The new file is written beside the old one and takes its place only once complete.
         string temporary = ProfilePath + ".new";
         File.WriteAllBytes(temporary, sealedProfile);

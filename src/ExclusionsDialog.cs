@@ -42,7 +42,6 @@ internal sealed class ExclusionsDialog : Form {
         FlatAction save = new FlatAction("Сохранить", true);
         save.SetBounds(24, 370, 170, 44);
         save.Click += delegate {
-            ConnectionStore.EnsurePrivateDirectory();
             File.WriteAllLines(ConnectionStore.ExclusionsPath, entries.Lines.Select(line => line.Trim()).Where(line => line.Length > 0));
             DialogResult = DialogResult.OK;
         };

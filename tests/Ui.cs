@@ -27,6 +27,8 @@ internal static class Ui
         Directory.CreateDirectory(home);
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+        // The window makes the folder at start; tests that save a key before opening it do too.
+        ConnectionStore.EnsurePrivateDirectory();
     }
 
     /// <summary>A key in the stand-in core's format: LIMVPN1. and the base64url profile.</summary>

@@ -81,8 +81,9 @@ internal static class CoreStandIn {
         while ((next = input.ReadByte()) != -1 && next != 10) line.WriteByte((byte)next);
         Dictionary<string, string> fields = Parse(Encoding.UTF8.GetString(line.ToArray()));
         if (fields == null) { Say("ERROR_CONFIG"); return 1; }
-        if (File.Exists(ExclusionsPath())) {
-            foreach (string entry in File.ReadAllLines(ExclusionsPath())) {
+        string exclusions = ExclusionsPath();
+        if (File.Exists(exclusions)) {
+            foreach (string entry in File.ReadAllLines(exclusions)) {
                 if (entry.Trim().Length > 0) Console.Error.WriteLine("outside the tunnel: " + entry.Trim());
             }
         }
