@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
@@ -27,7 +26,7 @@ internal sealed class BeldalorClient : Form
     private readonly Timer uptimeTimer = new Timer { Interval = 1000 };
     private readonly ToolStripMenuItem trayToggle = new ToolStripMenuItem("Подключить");
     private readonly string profilePath = ConnectionStore.ProfilePath;
-    private readonly string binaryPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "beldalor-client-core.exe");
+    private readonly string binaryPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "beldalor-client-core.exe");
 
     private Process engine;
     private bool stopping;
