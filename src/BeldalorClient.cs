@@ -376,8 +376,8 @@ internal sealed class BeldalorClient : Form
         try
         {
             if (!File.Exists(binaryPath)) throw new InvalidOperationException("core missing");
-            FileInfo length = new FileInfo(profilePath);
-            if (length.Length < 1 || length.Length > 131072) throw new InvalidOperationException("profile size");
+            FileInfo profileFile = new FileInfo(profilePath);
+            if (profileFile.Length < 1 || profileFile.Length > 131072) throw new InvalidOperationException("profile size");
             protectedProfile = File.ReadAllBytes(profilePath);
             // CurrentUser scope means only the same Windows user can decrypt the file. Any failure
             // here lands in the catch below as the generic start error.
@@ -443,19 +443,18 @@ internal sealed class BeldalorClient : Form
 
     private async Task MonitorAsync(Process current)
     {
-        string line;
+        string @event;
         int attempt = 1;
         bool celebrated = false;
-        while ((line = await current.StandardOutput.ReadLineAsync()) != null)
+        while ((@event = await current.StandardOutput.ReadLineAsync()) != null)
         {
-            string @event = line;
             ConnectionStore.RecordState(@event);
             // The "attempt N of 3" prefix appears only from the second attempt on.
-            string label = attempt > 1 ? "Попытка " + attempt + " из 3 · " : "";
+            string attemptPrefix = attempt > 1 ? "Попытка " + attempt + " из 3 · " : "";
             if (@event == "CONNECTING") SetState(LinkState.Connecting, "Подключаемся…", "Проверяем сеть и ищем доступный канал.");
-            else if (@event == "ATTEMPT_TLS") stateDetail.Text = label + "Пробуем прямой защищённый канал (TLS)…";
-            else if (@event == "ATTEMPT_HTTPS") stateDetail.Text = label + "Прямой канал недоступен. Пробуем HTTPS через сайт…";
-            else if (@event == "ATTEMPT_QUIC") stateDetail.Text = label + "Пробуем быстрый канал QUIC…";
+            else if (@event == "ATTEMPT_TLS") stateDetail.Text = attemptPrefix + "Пробуем прямой защищённый канал (TLS)…";
+            else if (@event == "ATTEMPT_HTTPS") stateDetail.Text = attemptPrefix + "Прямой канал недоступен. Пробуем HTTPS через сайт…";
+            else if (@event == "ATTEMPT_QUIC") stateDetail.Text = attemptPrefix + "Пробуем быстрый канал QUIC…";
             else if (@event.StartsWith("RETRY_", StringComparison.Ordinal))
             {
                 int next;
