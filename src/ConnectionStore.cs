@@ -24,7 +24,7 @@ internal static class ConnectionStore {
     /// saved; every failure throws and leaves the previous file in place.
     /// </summary>
     internal static async Task ImportAsync(string code, string binaryPath) {
-        string key = (code ?? "").Trim();
+        string key = code.Trim();
         if (key.Length == 0) throw new InvalidDataException("empty key");
         string profile = await Task.Run(delegate { return CheckWithCore(key, binaryPath); });
         byte[] sealedProfile = ProtectedData.Protect(Encoding.UTF8.GetBytes(profile), null, DataProtectionScope.CurrentUser);
