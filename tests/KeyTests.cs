@@ -77,7 +77,7 @@ public sealed class KeyTests : ClientTest
     [Fact]
     public void ReplaceKeyOpensKeyViewAndBackLinkReturns()
     {
-        using (Server server = new Server()) Ui.SaveKey(server.Port);
+        Ui.SaveKey(8443);
         client = Ui.Show();
         Ui.Click(Ui.Find<Button>(client, "Заменить ключ"));
         Assert.True(Ui.Get<Panel>(client, "keyView").Visible);

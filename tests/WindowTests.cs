@@ -18,7 +18,7 @@ public sealed class WindowTests : ClientTest
         Assert.True(Ui.Get<NotifyIcon>(client, "tray").Visible);
         Ui.Quit(client);
 
-        using (Server server = new Server()) Ui.SaveKey(server.Port);
+        Ui.SaveKey(8443);
         client = Ui.Show();
         Assert.True(Ui.Get<Panel>(client, "mainView").Visible);
         Assert.Equal("Не подключено", Ui.Title(client));
@@ -64,7 +64,7 @@ public sealed class WindowTests : ClientTest
     [Fact]
     public void ExclusionsAreSavedAndShownAgain()
     {
-        using (Server server = new Server()) Ui.SaveKey(server.Port);
+        Ui.SaveKey(8443);
         client = Ui.Show();
         Button open = Ui.Find<Button>(client, "Исключения…");
 
